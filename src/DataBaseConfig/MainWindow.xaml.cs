@@ -110,11 +110,11 @@ namespace DataBaseConfig
                 // does nothing.
                 gDbConnection.Close(); // close previous DB connection
 
-                // The list is only cleared when a previous connect succeeded. Before the first
-                // connect it is still null.
+                // The list is only cleared when a previous connect succeeded. It stays null until a
+                // connect finds the database or a database is created.
                 if ( gbDatabaseConnected )
                 {
-                    gListAccessGroup.Clear();
+                    gListAccessGroup?.Clear();
                     AccessGroupSelect.ItemsSource = null;
                     AccessGroupSelect.ItemsSource = gListAccessGroup;
                     gbDatabaseConnected = false;
@@ -164,6 +164,8 @@ namespace DataBaseConfig
                                 if ( GalvenixDatabaseExist() )
                                 {
                                     gbDatabaseExist = true;
+                                    // Clearing the flag restarts the polling of the synchronisation status.
+                                    gbDatabaseIsSynced = false;
                                     gbPictureSupportPossible = IsgbPictureSupportPossible();
                                     btnCreateDatabase.IsEnabled = false;
                                     btnDeleteDatabase.IsEnabled = true;
@@ -232,9 +234,7 @@ namespace DataBaseConfig
                     return;
                 }
 
-                // The confirmation is trimmed but the password is not. A password with a leading
-                // or trailing space therefore never matches its confirmation.
-                if ( GetPasswordText( tbGalvenixConfirmPasswordHidden, tbGalvenixConfirmPasswordVisible ).Trim() != strPassword )
+                if ( GetPasswordText( tbGalvenixConfirmPasswordHidden, tbGalvenixConfirmPasswordVisible ) != strPassword )
                 {
                     System.Windows.MessageBox.Show( Galvenix.GalvenixDbCfgResources.Msg_Error_PasswordsDontMatch, Galvenix.GalvenixDbCfgResources.Msg_Title_Error,
                         MessageBoxButton.OK, MessageBoxImage.Hand );
@@ -335,7 +335,7 @@ namespace DataBaseConfig
                         	                                LastSyncTime        nvarchar(19)    NOT NULL,
                         	                                Options             nvarchar(100)           ,   
                         	                                GalvenixDbUsername    nvarchar(100)           , 
-                        	                                GalvenixDbPassword    nvarchar(100)   
+                        	                                GalvenixDbPassword    nvarchar(max)   
 	                                                         );";
 
                     ExecuteDatabaseCommand( strSqlCommand, gDbConnection.CreateCommand() );
