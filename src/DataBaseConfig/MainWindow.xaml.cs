@@ -803,9 +803,9 @@ namespace DataBaseConfig
                 sqlCommand.CommandText = strSqlCommand;
                 SqlDataReader sqlResult = sqlCommand.ExecuteReader();
 
-                // Any Options text containing "PS" counts as enabled. A NULL value makes GetString
-                // throw, which is reported as an error and gives false.
-                if ( ( sqlResult.Read() ) && ( sqlResult.GetString( 0 ).Contains( "PS" ) ) )
+                // Any Options text containing "PS" counts as enabled. A NULL value counts as no
+                // options.
+                if ( ( sqlResult.Read() ) && ( !sqlResult.IsDBNull( 0 ) ) && ( sqlResult.GetString( 0 ).Contains( "PS" ) ) )
                 {
                     bPictureSupport = true;
                 }
@@ -1153,7 +1153,7 @@ namespace DataBaseConfig
                 sqlCommand.CommandText = strSqlCommand;
                 SqlDataReader sqlResult = sqlCommand.ExecuteReader();
 
-                if ( sqlResult.Read() )
+                if ( ( sqlResult.Read() ) && ( !sqlResult.IsDBNull( 0 ) ) )
                 {
                     strOptionList = sqlResult.GetString( 0 );
                 }
