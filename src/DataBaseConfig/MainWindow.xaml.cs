@@ -166,7 +166,7 @@ namespace DataBaseConfig
                                     gbDatabaseExist = true;
                                     // Clearing the flag restarts the polling of the synchronisation status.
                                     gbDatabaseIsSynced = false;
-                                    gbPictureSupportPossible = IsgbPictureSupportPossible();
+                                    gbPictureSupportPossible = IsPictureSupportPossible();
                                     btnCreateDatabase.IsEnabled = false;
                                     btnDeleteDatabase.IsEnabled = true;
                                     btnSyncronizeDatabase.IsEnabled = true;
@@ -708,7 +708,7 @@ namespace DataBaseConfig
         /// This only tests whether the Options column exists. Databases created before that column
         /// was added cannot store the PS option.
         /// </summary>
-        private bool IsgbPictureSupportPossible ()
+        private bool IsPictureSupportPossible ()
         {
             bool bPictureSupport = false;
 
