@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data.SqlClient;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.Linq;
 using System.Reflection;
 using System.Text;
@@ -53,13 +51,11 @@ namespace DataBaseConfig
             // This worker is never cancelled. Its loop runs for the lifetime of the process and
             // marshals each status check back onto the UI thread.
             BackgroundWorker workerDbSync = new BackgroundWorker();
-            workerDbSync.DoWork += WorkerDbSync_DoWork; ; // DoWork is required
+            workerDbSync.DoWork += WorkerDbSync_DoWork; // DoWork is required
             workerDbSync.WorkerReportsProgress = false;
             workerDbSync.WorkerSupportsCancellation = false;
             // The argument 0 is not read by DoWork.
             workerDbSync.RunWorkerAsync(0);
-            workerDbSync.WorkerReportsProgress = false;
-            workerDbSync.WorkerSupportsCancellation = false;
 
             tbServer.Text = Environment.MachineName;
             tbInstance.Text = "ACE";
@@ -103,7 +99,7 @@ namespace DataBaseConfig
         {
             try
             {
-                Mouse.OverrideCursor = Cursors.Wait; ;
+                Mouse.OverrideCursor = Cursors.Wait;
 
                 // Close is called before a new ConnectionString is set, because the string cannot
                 // be changed while the connection is open. Closing an already closed connection
@@ -216,7 +212,7 @@ namespace DataBaseConfig
         {
             try
             {
-                Mouse.OverrideCursor = Cursors.Wait; ;
+                Mouse.OverrideCursor = Cursors.Wait;
 
                 if ( tbGalvenixUsername.Text.Trim() == "" )
                 {
