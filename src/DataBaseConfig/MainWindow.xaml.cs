@@ -64,13 +64,13 @@ namespace DataBaseConfig
                 // The expected form is "server\instance". A value without a backslash makes
                 // IndexOf return -1, so Substring(0, -1) throws, and the catch below reports it
                 // while keeping the defaults.
-                string registryPath = (string)Registry.GetValue( 
-                    @"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Security Systems\Access Engine", 
+                string strSqlServerInstance = (string)Registry.GetValue( 
+                    GalvenixConstants.AceDBRegKey, 
                     "SQLServerInstanceName", "" );
-                if ( !string.IsNullOrEmpty( registryPath ) )
+                if ( !string.IsNullOrEmpty( strSqlServerInstance ) )
                 {
-                    tbServer.Text = registryPath.Substring( 0, registryPath.IndexOf( @"\" ) );
-                    tbInstance.Text = registryPath.Substring( registryPath.IndexOf( @"\" ) + 1 );
+                    tbServer.Text = strSqlServerInstance.Substring( 0, strSqlServerInstance.IndexOf( @"\" ) );
+                    tbInstance.Text = strSqlServerInstance.Substring( strSqlServerInstance.IndexOf( @"\" ) + 1 );
                 }
             }
             catch ( Exception exception )
@@ -249,8 +249,8 @@ namespace DataBaseConfig
 
                     // The registry entries are written as soon as the database exists, before the
                     // login and the tables. A later failure leaves them in place.
-                    SetRegistryForGalvenixDatabase( @"Database", tbGalvenixDatabase.Text, @"GALVENIX Database - database name" );
-                    SetRegistryForGalvenixDatabase( @"Username", tbGalvenixUsername.Text, @"GALVENIX Database - user name" );
+                    SetRegistryForGalvenixDatabase( GalvenixConstants.Database, tbGalvenixDatabase.Text, @"GALVENIX Database - database name" );
+                    SetRegistryForGalvenixDatabase( GalvenixConstants.Username, tbGalvenixUsername.Text, @"GALVENIX Database - user name" );
 
                     btnCreateDatabase.IsEnabled = false;
                     btnDeleteDatabase.IsEnabled = true;
@@ -367,7 +367,7 @@ namespace DataBaseConfig
 
                     // The button is still off at this point for a new database, so this normally
                     // stores an empty option list.
-                    string strOption = btnPictureSupport.IsChecked == true ? @"PS" : "";
+                    string strOption = btnPictureSupport.IsChecked == true ? GalvenixConstants.PictureSupport : "";
 
                     // This inserts the single configuration row that every later Select and Update
                     // on MMBB1_Configuration assumes exists. LastSyncTime starts empty and DbState
@@ -602,12 +602,12 @@ namespace DataBaseConfig
         {
             try
             {
-                string REG_PATH = @"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Obnevio\SPS\Default\GALVENIX\" + name;
+                string strRegPath = GalvenixConstants.GalvenixDbRegKey + name;
                 // Three values are written under one key per setting. @type is fixed binary data
                 // and is not derived from the value.
-                Registry.SetValue( REG_PATH, @"@value", value, RegistryValueKind.String );
-                Registry.SetValue( REG_PATH, @"@type", new byte[] { 0x53, 0x00 }, RegistryValueKind.Binary );
-                Registry.SetValue( REG_PATH, @"@description", description, RegistryValueKind.String );
+                Registry.SetValue( strRegPath, @"@value", value, RegistryValueKind.String );
+                Registry.SetValue( strRegPath, @"@type", new byte[] { 0x53, 0x00 }, RegistryValueKind.Binary );
+                Registry.SetValue( strRegPath, @"@description", description, RegistryValueKind.String );
             }
             catch ( Exception ex )
             {
@@ -618,10 +618,10 @@ namespace DataBaseConfig
 
         private string GetRegistryForGalvenixDatabase ( string name )
         {
-            string REG_PATH = @"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Obnevio\SPS\Default\GALVENIX\" + name ;
+            string strRegPath = GalvenixConstants.GalvenixDbRegKey + name ;
             // This returns null when the key or the value is missing. GetValue also returns null
             // when the key itself does not exist.
-            return (string) Registry.GetValue( REG_PATH, @"@value", null );
+            return (string) Registry.GetValue( strRegPath, @"@value", null );
         }
 
         /// <summary>
@@ -801,7 +801,7 @@ namespace DataBaseConfig
 
                 // Any Options text containing "PS" counts as enabled. A NULL value counts as no
                 // options.
-                if ( ( sqlResult.Read() ) && ( !sqlResult.IsDBNull( 0 ) ) && ( sqlResult.GetString( 0 ).Contains( "PS" ) ) )
+                if ( ( sqlResult.Read() ) && ( !sqlResult.IsDBNull( 0 ) ) && ( sqlResult.GetString( 0 ).Contains( GalvenixConstants.PictureSupport ) ) )
                 {
                     bPictureSupport = true;
                 }
@@ -1119,7 +1119,7 @@ namespace DataBaseConfig
                     }
                     bSetPictureSupport = false;
                 }
-                if ( !SetDatabaseOption( @"PS", bSetPictureSupport ) )
+                if ( !SetDatabaseOption( GalvenixConstants.PictureSupport, bSetPictureSupport ) )
                 {
                     btnPictureSupport.IsChecked = !bSetPictureSupport;
                 }
