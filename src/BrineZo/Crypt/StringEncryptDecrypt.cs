@@ -81,7 +81,7 @@ namespace BrineZo.Crypt
                 string strKeyValue = strCryptText.Substring(lengthCryptText - 30, 20) + strCryptText.Substring(10, 21);
 
                 // substring the Base64 coded crypted text
-                byte[] toEncryptArray = Convert.FromBase64String(strCryptText.Substring(31, lengthCryptText - 61));
+                byte[] toDecryptArray = Convert.FromBase64String(strCryptText.Substring(31, lengthCryptText - 61));
 
                 string returnValue = null;
 
@@ -97,7 +97,7 @@ namespace BrineZo.Crypt
                         using (CryptoStream csDecrypt = new CryptoStream(msDecrypt, aesContainer.CreateDecryptor(), CryptoStreamMode.Write))
                         {
                             // Write all data to the stream.
-                            csDecrypt.Write(toEncryptArray, 0, toEncryptArray.Length);
+                            csDecrypt.Write(toDecryptArray, 0, toDecryptArray.Length);
                             csDecrypt.Close();
                         }
 
