@@ -428,7 +428,7 @@ namespace DataBaseConfig
                 }
                 catch ( Exception ex )
                 {
-                    strErrorMessage = @"Drop tables: " + $"{ex.Message}" + "\n\n";
+                    strErrorMessage = @"Drop tables: " + ex.Message + "\n\n";
                 }
                 try
                 {
@@ -437,18 +437,17 @@ namespace DataBaseConfig
                 }
                 catch ( Exception ex )
                 {
-                    strErrorMessage = strErrorMessage + @"Drop table MMBB1_Configuration: " + $"{ex.Message}" + "\n\n";
+                    strErrorMessage = strErrorMessage + @"Drop table MMBB1_Configuration: " + ex.Message + "\n\n";
                 }
                 try
                 {
                     string strSqlCommand = @"use [" + tbGalvenixDatabase.Text + @"]; drop table [MMBB1_User_Biometrics];";
                     ExecuteDatabaseCommand( strSqlCommand, gDbConnection.CreateCommand() );
                 }
-                catch ( Exception ex )
+                catch ( Exception )
                 {
                     // Older databases have no biometrics table, so the failure here is expected
                     // and is not reported.
-                    _ = ex.Message; // for old databases - no error message anymore
                 }
                 try
                 {
@@ -460,7 +459,7 @@ namespace DataBaseConfig
                 }
                 catch ( Exception ex )
                 {
-                    strErrorMessage = strErrorMessage + @"Delete BSUSER: " + $"{ex.Message}" + "\n\n";
+                    strErrorMessage = strErrorMessage + @"Delete BSUSER: " + ex.Message + "\n\n";
                 }
                 try
                 {
@@ -470,7 +469,7 @@ namespace DataBaseConfig
                 }
                 catch ( Exception ex )
                 {
-                    strErrorMessage = strErrorMessage + @"Delete Galvenix-User: " + $"{ex.Message}" + "\n\n";
+                    strErrorMessage = strErrorMessage + @"Delete Galvenix-User: " + ex.Message + "\n\n";
                 }
                 try
                 {
@@ -480,7 +479,7 @@ namespace DataBaseConfig
                 }
                 catch ( Exception ex )
                 {
-                    strErrorMessage = strErrorMessage + @"Delete Galvenix-Login: " + $"{ex.Message}" + "\n\n";
+                    strErrorMessage = strErrorMessage + @"Delete Galvenix-Login: " + ex.Message + "\n\n";
                 }
                 try
                 {
@@ -492,7 +491,7 @@ namespace DataBaseConfig
                 }
                 catch ( Exception ex )
                 {
-                    strErrorMessage = strErrorMessage + @"Set Database offline: " + $"{ex.Message}" + "\n\n";
+                    strErrorMessage = strErrorMessage + @"Set Database offline: " + ex.Message + "\n\n";
                 }
 
                 try
@@ -512,7 +511,7 @@ namespace DataBaseConfig
                 }
                 catch ( Exception ex )
                 {
-                    strErrorMessage = strErrorMessage + @"Delete Database: " + $"{ex.Message}" + "\n\n";
+                    strErrorMessage = strErrorMessage + @"Delete Database: " + ex.Message + "\n\n";
                 }
 
                 // The real state is checked again instead of relying on the error text. This
@@ -691,11 +690,10 @@ namespace DataBaseConfig
                 }
                 sqlResult.Close();
             }
-            catch ( Exception ex )
+            catch ( Exception )
             {
                 // Older databases lack this table or its columns. Failing quietly keeps the poller
                 // from opening a message box every two seconds.
-                _ = ex.Message; // database old: error message not needed
             }
             return bActive;
         }
@@ -1105,7 +1103,6 @@ namespace DataBaseConfig
                         btnPictureSupport.IsChecked = false;
                         return;
                     }
-                    bSetPictureSupport = true;
                 }
                 else
                 {
@@ -1117,7 +1114,6 @@ namespace DataBaseConfig
                         btnPictureSupport.IsChecked = true;
                         return;
                     }
-                    bSetPictureSupport = false;
                 }
                 if ( !SetDatabaseOption( GalvenixConstants.PictureSupport, bSetPictureSupport ) )
                 {
